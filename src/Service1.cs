@@ -9,6 +9,8 @@ namespace ServiceInicio
     public class Service1 : IService1
     {
         private bool enviandoInformeError = false;
+        // Carpeta de las copias de los clientes: clave CarpetaBackups de la configuracion
+        private static readonly string carpetaBackups = System.Configuration.ConfigurationManager.AppSettings["CarpetaBackups"] ?? @"F:\t\BackupsClientes\";
 
         /// <summary>
         /// Se apunta en el Log las peticiones al servicio de inicios
@@ -221,10 +223,10 @@ namespace ServiceInicio
                 {
                   
                     // Primero creo el directorio del usuario si no existe
-                    System.IO.Directory.CreateDirectory(@"F:\t\BackupsClientes\" + cUsuario);
+                    System.IO.Directory.CreateDirectory(carpetaBackups + cUsuario);
                     System.IO.MemoryStream stream = new System.IO.MemoryStream(f);
 
-                   System.IO.FileStream sw = new System.IO.FileStream(@"F:\t\BackupsClientes\" + cUsuario + @"\" + fileName, System.IO.FileMode.Create);
+                   System.IO.FileStream sw = new System.IO.FileStream(carpetaBackups + cUsuario + @"\" + fileName, System.IO.FileMode.Create);
 
                     stream.WriteTo(sw);
                     stream.Close();
@@ -254,7 +256,7 @@ namespace ServiceInicio
         public string UploadFilePart(byte[] filePart, string fileName, string cUsuario, bool isFirstChunk, bool isLastChunk)
         {
             string lresult = "FALLO";
-            string logPath = @"F:\t\BackupsClientes\" + cUsuario + @"\" + fileName;
+            string logPath = carpetaBackups + cUsuario + @"\" + fileName;
 
             try
             {
@@ -265,9 +267,9 @@ namespace ServiceInicio
                     // Crear el directorio si no existe
                     if (isFirstChunk)
                     {
-                        if (!System.IO.Directory.Exists(@"F:\t\BackupsClientes\" + cUsuario))
+                        if (!System.IO.Directory.Exists(carpetaBackups + cUsuario))
                         {
-                            System.IO.Directory.CreateDirectory(@"F:\t\BackupsClientes\" + cUsuario);
+                            System.IO.Directory.CreateDirectory(carpetaBackups + cUsuario);
                         }
                         // Eliminar archivo previo si existe
                         if (System.IO.File.Exists(logPath))

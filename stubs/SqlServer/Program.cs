@@ -1,7 +1,7 @@
 // Sustituto de SQL Server para este equipo, donde no lo hay: un servidor TDS pequeño que atiende lo que
 // manda el SqlClient de Mono (PRELOGIN, LOGIN7, lotes SQL, RPC sp_executesql y transacciones) y pasa cada
 // sentencia, reescrita de T-SQL, al PostgreSQL del equipo con el usuario, la contraseña y la base del login.
-// Uso: SqlServer [puerto=1433] [esquema=db/OpenLicencias.sql] [servidor PostgreSQL=localhost]
+// Uso: SqlServer [puerto=1433] [esquema=db/OpenLicencias.sql] [cadena PostgreSQL con la que crear el esquema]
 using System.Data.SqlTypes;
 using System.Net;
 using System.Net.Sockets;
@@ -10,8 +10,15 @@ using System.Text.RegularExpressions;
 using Npgsql;
 
 var escucha = new TcpListener(IPAddress.Loopback, args.Length > 0 ? int.Parse(args[0]) : 1433);
-Sesion.Esquema = File.ReadAllText(args.Length > 1 ? args[1] : "db/OpenLicencias.sql");
-Sesion.ServidorPg = args.Length > 2 ? args[2] : "localhost";
+var cadenaEsquema = new NpgsqlConnectionStringBuilder(args.Length > 2 ? args[2] : "Host=localhost");
+Sesion.ServidorPg = cadenaEsquema.Host!;
+if (args.Length > 2)
+{
+    using var pg = new NpgsqlConnection(cadenaEsquema.ConnectionString);
+    pg.Open();
+    new NpgsqlCommand("CREATE SCHEMA IF NOT EXISTS dbo; CREATE SEQUENCE IF NOT EXISTS identidad;"
+        + Sesion.Traduce(File.ReadAllText(args[1])).Replace("CREATE TABLE", "CREATE TABLE IF NOT EXISTS"), pg).ExecuteNonQuery();
+}
 escucha.Start();
 while (true)
 {
@@ -21,8 +28,7 @@ while (true)
 
 class Sesion
 {
-    public static string Esquema = "", ServidorPg = "";
-    static readonly HashSet<string> basesCreadas = new();
+    public static string ServidorPg = "";
     static readonly byte[] colacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General_CI_AS, página 1252
     static long numTransacciones;
 
@@ -140,10 +146,6 @@ class Sesion
                 Host = ServidorPg, Username = usuario, Password = Encoding.Unicode.GetString(clave), Database = nomBase
             }.ConnectionString);
             pg.Open();
-            lock (basesCreadas)
-                if (basesCreadas.Add(nomBase))
-                    new NpgsqlCommand("CREATE SCHEMA IF NOT EXISTS dbo; CREATE SEQUENCE IF NOT EXISTS identidad;"
-                        + Traduce(Esquema).Replace("CREATE TABLE", "CREATE TABLE IF NOT EXISTS"), pg).ExecuteNonQuery();
         }
         catch (Exception e)
         {
