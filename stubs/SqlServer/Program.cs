@@ -211,7 +211,7 @@ class Sesion
     static object LeeValor(byte[] m, ref int p)
     {
         byte t = m[p++];
-        if (t == 0x26 || t == 0x68 || t == 0x6D || t == 0x6F || t == 0x6A || t == 0x6C)
+        if (t == 0x26 || t == 0x6F || t == 0x6A || t == 0x6C)
         {
             p++;
             byte precision = 0, escala = 0;
@@ -223,8 +223,6 @@ class Sesion
             switch (t)
             {
                 case 0x26: return n == 1 ? v[0] : n == 2 ? BitConverter.ToInt16(v) : n == 4 ? BitConverter.ToInt32(v) : BitConverter.ToInt64(v);
-                case 0x68: return v[0] != 0;
-                case 0x6D: return n == 4 ? BitConverter.ToSingle(v) : BitConverter.ToDouble(v);
                 case 0x6F: return new SqlDateTime(BitConverter.ToInt32(v), BitConverter.ToInt32(v, 4)).Value;
                 default:
                     var partes = new int[4];
@@ -232,27 +230,12 @@ class Sesion
                     return new SqlDecimal(precision, escala, v[0] == 1, partes).Value;
             }
         }
-        bool binario = t == 0xA5 || t == 0xAD;
-        if (!binario && t != 0xA7 && t != 0xAF && t != 0xE7 && t != 0xEF) throw new NotSupportedException("Tipo TDS no atendido: " + t);
-        int max = BitConverter.ToUInt16(m, p);
-        p += binario ? 2 : 7;
-        var datos = new MemoryStream();
-        if (max == 0xFFFF)
-        {
-            if (BitConverter.ToUInt64(m, p) == ulong.MaxValue) { p += 8; return DBNull.Value; }
-            for (p += 8; BitConverter.ToInt32(m, p) > 0; p += 4 + BitConverter.ToInt32(m, p)) datos.Write(m, p + 4, BitConverter.ToInt32(m, p));
-            p += 4;
-        }
-        else
-        {
-            int n = BitConverter.ToUInt16(m, p);
-            p += 2;
-            if (n == 0xFFFF) return DBNull.Value;
-            datos.Write(m, p, n);
-            p += n;
-        }
-        if (binario) return datos.ToArray();
-        return (t >= 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(datos.ToArray());
+        if (t != 0xA7 && t != 0xAF && t != 0xE7 && t != 0xEF) throw new NotSupportedException("Tipo TDS no atendido: " + t);
+        int lon = BitConverter.ToUInt16(m, p + 7);
+        p += 9;
+        if (lon == 0xFFFF) return DBNull.Value;
+        p += lon;
+        return (t >= 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(m, p - lon, lon);
     }
 
     // Reescribe solo el T-SQL que usan el esquema y las consultas de LINQ to SQL
@@ -284,6 +267,7 @@ class Sesion
             {
                 if (r.FieldCount == 0) continue;
                 var esquema = r.GetColumnSchema();
+                var texto = new bool[r.FieldCount];
                 w.Write((byte)0x81); w.Write((ushort)r.FieldCount);
                 for (int i = 0; i < r.FieldCount; i++)
                 {
@@ -292,8 +276,7 @@ class Sesion
                     if (tipo == typeof(int) || tipo == typeof(long) || tipo == typeof(short)) { w.Write((byte)0x26); w.Write((byte)(tipo == typeof(int) ? 4 : tipo == typeof(long) ? 8 : 2)); }
                     else if (tipo == typeof(decimal)) { w.Write((byte)0x6A); w.Write((byte)17); w.Write((byte)(esquema[i].NumericPrecision ?? 38)); w.Write((byte)(esquema[i].NumericScale ?? 0)); }
                     else if (tipo == typeof(DateTime)) { w.Write((byte)0x6F); w.Write((byte)8); }
-                    else if (tipo == typeof(bool)) { w.Write((byte)0x68); w.Write((byte)1); }
-                    else { w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(colacion); }
+                    else { w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(colacion); texto[i] = true; }
                     BVarchar(w, r.GetName(i));
                 }
                 long filas = 0;
@@ -303,18 +286,12 @@ class Sesion
                     for (int i = 0; i < r.FieldCount; i++)
                     {
                         object v = r.GetValue(i);
-                        Type tipo = r.GetFieldType(i);
-                        if (tipo == typeof(int) || tipo == typeof(long) || tipo == typeof(short) || tipo == typeof(decimal) || tipo == typeof(DateTime) || tipo == typeof(bool))
-                        {
-                            if (v is DBNull) { w.Write((byte)0); continue; }
-                        }
-                        else if (v is DBNull) { w.Write((ushort)0xFFFF); continue; }
+                        if (v is DBNull) { if (texto[i]) w.Write((ushort)0xFFFF); else w.Write((byte)0); continue; }
                         switch (v)
                         {
                             case int x: w.Write((byte)4); w.Write(x); break;
                             case long x: w.Write((byte)8); w.Write(x); break;
                             case short x: w.Write((byte)2); w.Write(x); break;
-                            case bool x: w.Write((byte)1); w.Write(x); break;
                             case DateTime x: var f = new SqlDateTime(x); w.Write((byte)8); w.Write(f.DayTicks); w.Write(f.TimeTicks); break;
                             case decimal x:
                                 var d = SqlDecimal.ConvertToPrecScale(new SqlDecimal(x), esquema[i].NumericPrecision ?? 38, esquema[i].NumericScale ?? 0);
