@@ -226,7 +226,7 @@ namespace ServiceInicio
                     System.IO.Directory.CreateDirectory(carpetaBackups + cUsuario);
                     System.IO.MemoryStream stream = new System.IO.MemoryStream(f);
 
-                   System.IO.FileStream sw = new System.IO.FileStream(carpetaBackups + cUsuario + @"\" + fileName, System.IO.FileMode.Create);
+                   System.IO.FileStream sw = new System.IO.FileStream(carpetaBackups + cUsuario + @"\" + Path.GetFileName(fileName), System.IO.FileMode.Create);
 
                     stream.WriteTo(sw);
                     stream.Close();
@@ -256,7 +256,7 @@ namespace ServiceInicio
         public string UploadFilePart(byte[] filePart, string fileName, string cUsuario, bool isFirstChunk, bool isLastChunk)
         {
             string lresult = "FALLO";
-            string logPath = carpetaBackups + cUsuario + @"\" + fileName;
+            string logPath = carpetaBackups + cUsuario + @"\" + Path.GetFileName(fileName);
 
             try
             {

@@ -119,6 +119,9 @@ namespace ServiceInicio.Tests
 
             Assert.Equal(datos, File.ReadAllBytes(Subido(usuario, "copia.bak")));
             Assert.Contains("Fichero:copia.bak Usuario:" + usuario + " Trasmision ->OK", File.ReadAllText(Ruta("DocBackup.log")));
+            // Con la ruta del cliente, el fichero queda igual en la carpeta del usuario
+            Assert.Equal("OK", new Service1().UploadFile(datos, @"C:\Copias\cliente.bak", usuario));
+            Assert.Equal(datos, File.ReadAllBytes(Subido(usuario, "cliente.bak")));
         }
 
         [Fact]
@@ -149,6 +152,9 @@ namespace ServiceInicio.Tests
             Assert.Equal("OK", servicio.UploadFilePart(new byte[] { 4, 5 }, "partes.bak", usuario, false, true));
 
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(Subido(usuario, "partes.bak")));
+            // Con la ruta del cliente, la primera parte quita el fichero de la carpeta del usuario y se escribe en él
+            Assert.Equal("OK", servicio.UploadFilePart(new byte[] { 6 }, @"C:\Copias\partes.bak", usuario, true, true));
+            Assert.Equal(new byte[] { 6 }, File.ReadAllBytes(Subido(usuario, "partes.bak")));
             Assert.Equal("FALLO - Usuario sin permiso", servicio.UploadFilePart(new byte[] { 1 }, "partes.bak", Usuario("S"), true, true));
         }
 
