@@ -52,7 +52,7 @@ namespace ServiceInicio
                 Email.From = new MailAddress(From);
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(SMTP);
 
-                smtp.EnableSsl = false;
+                smtp.EnableSsl = true;
                 smtp.UseDefaultCredentials = false;
                 smtp.Host = SMTP;
                 smtp.Credentials = new System.Net.NetworkCredential(DE, PASS);

@@ -1,7 +1,7 @@
 #!/bin/bash
 # Arranca en segundo plano lo que piden las pruebas y el servicio en este equipo: PostgreSQL con el usuario
 # y la base de src/Conexion.dat, el sustituto de SQL Server (stubs/SqlServer, que crea las tablas de
-# db/OpenLicencias.sql) y el de correo (aiosmtpd, que guarda cada mensaje en /tmp/ServiceInicio/correo),
+# db/OpenLicencias.sql) y el de correo (stubs/smtp.py, que guarda cada mensaje en /tmp/ServiceInicio/correo),
 # y espera a que cada uno conteste.
 set -e
 cd "$(dirname "$0")/.."
@@ -17,8 +17,16 @@ sql() { su postgres -c "psql -qtAc \"$1\""; }
 grep -q smtp.mail.example /etc/hosts || echo "127.0.0.1 smtp.mail.example" >> /etc/hosts
 abierto() { (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null; }
 if ! abierto 25; then
-    # Sin el límite de 1001 caracteres por línea de aiosmtpd: los informes se mandan en una sola línea
-    nohup /usr/bin/python3 -c 'import sys, aiosmtpd.smtp, aiosmtpd.main; aiosmtpd.smtp.SMTP.line_length_limit = 1 << 20; aiosmtpd.main.main(sys.argv[1:])' -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox /tmp/ServiceInicio/correo > /tmp/ServiceInicio/smtp.log 2>&1 &
+    # STARTTLS obligatorio, con un certificado de smtp.mail.example del que se fía este equipo (también Mono)
+    if [ ! -f /tmp/ServiceInicio/smtp.key ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=smtp.mail.example -addext subjectAltName=DNS:smtp.mail.example \
+            -keyout /tmp/ServiceInicio/smtp.key -out /usr/local/share/ca-certificates/smtp.mail.example.crt 2>/dev/null
+        update-ca-certificates > /dev/null 2>&1
+    fi
+    # La cuenta con la que entra Mail.cs (DE y PASS)
+    export CUENTA_SMTP="$(sed -n 's/.*private string \(DE\|PASS\) = "\(.*\)";/\2/p' src/Mail.cs | paste -sd ' ')"
+    nohup /usr/bin/python3 stubs/smtp.py -n -l 127.0.0.1:25 --tlscert /usr/local/share/ca-certificates/smtp.mail.example.crt \
+        --tlskey /tmp/ServiceInicio/smtp.key -c aiosmtpd.handlers.Mailbox /tmp/ServiceInicio/correo > /tmp/ServiceInicio/smtp.log 2>&1 &
 fi
 if ! abierto 1433; then
     dotnet build stubs/SqlServer -c Release -v q -nologo
