@@ -9,6 +9,8 @@ namespace ServiceInicio
     public class Service1 : IService1
     {
         private bool enviandoInformeError = false;
+        // Los logs se leen y se reescriben enteros: una peticion a la vez
+        private static readonly object bloqueoLogs = new object();
         // Carpeta de las copias de los clientes: clave CarpetaBackups de la configuracion
         private static readonly string carpetaBackups = System.Configuration.ConfigurationManager.AppSettings["CarpetaBackups"] ?? @"F:\t\BackupsClientes\";
 
@@ -192,20 +194,23 @@ namespace ServiceInicio
             string antes="";
             // Rutas para acceder al elemento raiz del sitio y ruta para guardar el log
             String Apppath = AppDomain.CurrentDomain.BaseDirectory + "\\Inicios.log";
-            if (File.Exists(Apppath))
+            lock (bloqueoLogs)
             {
-                StreamReader fich = new StreamReader(Apppath);
-                antes = fich.ReadToEnd();
-                fich.Close();
+                if (File.Exists(Apppath))
+                {
+                    StreamReader fich = new StreamReader(Apppath);
+                    antes = fich.ReadToEnd();
+                    fich.Close();
                 
+                }
+
+                antes = antes + cmensaje + "\n";
+
+                StreamWriter wri = new StreamWriter(Apppath);
+
+                wri.WriteLine(antes);
+                wri.Close();
             }
-
-            antes = antes + cmensaje + "\n";
-
-            StreamWriter wri = new StreamWriter(Apppath);
-
-            wri.WriteLine(antes);
-            wri.Close();
 
            
 
@@ -363,19 +368,22 @@ namespace ServiceInicio
             // Rutas para acceder al elemento raiz del sitio y ruta para guardar el log
             String Apppath = AppDomain.CurrentDomain.BaseDirectory + "\\Error.log";
 
-            if (File.Exists(Apppath))
+            lock (bloqueoLogs)
             {
-                StreamReader fich = new StreamReader(Apppath);
-                antes = fich.ReadToEnd();
-                fich.Close();
+                if (File.Exists(Apppath))
+                {
+                    StreamReader fich = new StreamReader(Apppath);
+                    antes = fich.ReadToEnd();
+                    fich.Close();
+                }
+
+                antes = antes + dnow.ToString() + "->" + cmensaje + "\n";
+
+                StreamWriter wri = new StreamWriter(Apppath);
+
+                wri.WriteLine(antes);
+                wri.Close();
             }
-
-            antes = antes + dnow.ToString() + "->" + cmensaje + "\n";
-
-            StreamWriter wri = new StreamWriter(Apppath);
-
-            wri.WriteLine(antes);
-            wri.Close();
 
 
 
@@ -418,42 +426,48 @@ namespace ServiceInicio
                 // Rutas para acceder al elemento raiz del sitio y ruta para guardar el log
                 String Apppath = AppDomain.CurrentDomain.BaseDirectory + "\\DocBackup.log";
 
-                if (File.Exists(Apppath))
+                lock (bloqueoLogs)
                 {
-                    StreamReader fich = new StreamReader(Apppath);
-                    antes = fich.ReadToEnd();
-                    fich.Close();
-                }
-
-                antes = antes + dnow.ToString() + "->" + cmensaje + "\n";
-
-                StreamWriter wri = new StreamWriter(Apppath);
-
-                wri.WriteLine(antes);
-                wri.Close();
-
-                // Si supera los 20K lo envio por mail
-                FileInfo infFich = new FileInfo(Apppath);
-                if (Convert.ToInt32(infFich.Length.ToString()) > 20000)
-                {
-
-                    String[] cMailsSoporte = new String[2];
-
-                    cMailsSoporte[0] = "soporte@mail.example";
-                    cMailsSoporte[1] = "tecnico@mail.example";
-
-
-                    for (int i = 0; i < cMailsSoporte.Length; i++)
+                    if (File.Exists(Apppath))
                     {
-                        Mail mai = new Mail(antes, "Informe Backup SQL");
-                        mai.To =  cMailsSoporte[i];
-                        if (!mai.enviaMail())
-                        {
-                            errorlog("Error enviando mail de informe backup SQL:" + cMailsSoporte[i]);
-                        }
+                        StreamReader fich = new StreamReader(Apppath);
+                        antes = fich.ReadToEnd();
+                        fich.Close();
                     }
-                    File.Delete(Apppath);
 
+                    antes = antes + dnow.ToString() + "->" + cmensaje + "\n";
+
+                    StreamWriter wri = new StreamWriter(Apppath);
+
+                    wri.WriteLine(antes);
+                    wri.Close();
+
+                    // Si supera los 20K lo envio por mail
+                    FileInfo infFich = new FileInfo(Apppath);
+                    if (Convert.ToInt32(infFich.Length.ToString()) > 20000)
+                    {
+
+                        String[] cMailsSoporte = new String[2];
+
+                        cMailsSoporte[0] = "soporte@mail.example";
+                        cMailsSoporte[1] = "tecnico@mail.example";
+
+
+                        bool enviado = false;
+                        for (int i = 0; i < cMailsSoporte.Length; i++)
+                        {
+                            Mail mai = new Mail(antes, "Informe Backup SQL");
+                            mai.To =  cMailsSoporte[i];
+                            if (!mai.enviaMail())
+                            {
+                                errorlog("Error enviando mail de informe backup SQL:" + cMailsSoporte[i]);
+                            }
+                            else { enviado = true; }
+                        }
+                        // Solo se borra si le ha llegado a alguien
+                        if (enviado) { File.Delete(Apppath); }
+
+                    }
                 }
             }
             catch (Exception error)
