@@ -36,7 +36,7 @@ namespace ServiceInicio
                 StreamReader fich = new StreamReader(nomFichConf + "Conexion.dat");
                 cServer=fich.ReadLine();
                 cBD=fich.ReadLine();
-                cTipo = fich.ReadLine().ToUpper();
+                cTipo = (fich.ReadLine() ?? "").ToUpper();
                 cUser = fich.ReadLine(); 
                 cPwd = fich.ReadLine(); 
                 fich.Close();
