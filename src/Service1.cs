@@ -327,7 +327,7 @@ namespace ServiceInicio
                 if (!String.IsNullOrEmpty(cUsuario))
                 {
 
-                    UususUploadDataClassesDataContext db = new UususUploadDataClassesDataContext(cCadena);
+                    UsusUploadDataClassesDataContext db = new UsusUploadDataClassesDataContext(cCadena);
                     // Busco el usuario en la base de datos de acceso de usuarios
                     var regis = from d in db.UsusUpload
                                 where d.claveUsuario == cUsuario

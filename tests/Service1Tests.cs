@@ -30,7 +30,7 @@ namespace ServiceInicio.Tests
         static string Usuario(string bloqueado)
         {
             string usuario = Nuevo("Usu");
-            var db = new UususUploadDataClassesDataContext(new CadenaConexion().cCadena);
+            var db = new UsusUploadDataClassesDataContext(new CadenaConexion().cCadena);
             db.UsusUpload.InsertOnSubmit(new UsusUpload { claveUsuario = usuario, empresa = "Acme", bloqueado = bloqueado });
             db.SubmitChanges();
             return usuario;

@@ -10,7 +10,7 @@ namespace ServiceInicio
 	using System;
 	
 	[global::System.Data.Linq.Mapping.DatabaseAttribute(Name="OpenLicencias")]
-	public partial class UususUploadDataClassesDataContext : System.Data.Linq.DataContext
+	public partial class UsusUploadDataClassesDataContext : System.Data.Linq.DataContext
 	{
 		
 		private static System.Data.Linq.Mapping.MappingSource mappingSource = new AttributeMappingSource();
@@ -19,31 +19,31 @@ namespace ServiceInicio
     partial void OnCreated();
     #endregion
 		
-		public UususUploadDataClassesDataContext() : 
+		public UsusUploadDataClassesDataContext() : 
 				base(global::System.Configuration.ConfigurationManager.ConnectionStrings["OpenLicenciasConnectionString1"].ConnectionString, mappingSource)
 		{
 			OnCreated();
 		}
 		
-		public UususUploadDataClassesDataContext(string connection) : 
+		public UsusUploadDataClassesDataContext(string connection) : 
 				base(connection, mappingSource)
 		{
 			OnCreated();
 		}
 		
-		public UususUploadDataClassesDataContext(System.Data.IDbConnection connection) : 
+		public UsusUploadDataClassesDataContext(System.Data.IDbConnection connection) : 
 				base(connection, mappingSource)
 		{
 			OnCreated();
 		}
 		
-		public UususUploadDataClassesDataContext(string connection, System.Data.Linq.Mapping.MappingSource mappingSource) : 
+		public UsusUploadDataClassesDataContext(string connection, System.Data.Linq.Mapping.MappingSource mappingSource) : 
 				base(connection, mappingSource)
 		{
 			OnCreated();
 		}
 		
-		public UususUploadDataClassesDataContext(System.Data.IDbConnection connection, System.Data.Linq.Mapping.MappingSource mappingSource) : 
+		public UsusUploadDataClassesDataContext(System.Data.IDbConnection connection, System.Data.Linq.Mapping.MappingSource mappingSource) : 
 				base(connection, mappingSource)
 		{
 			OnCreated();
