@@ -111,7 +111,7 @@ namespace ServiceInicio
                 Licencias licen = new Licencias();
                 licen.nomPc = cNomPc;
                 licen.app = cApp;
-                licen.empresa = ""; ;
+                licen.empresa = "";
                 licen.fechaIni = dNow;
                 licen.fechaFin = dFin;
                 db.Licencias.InsertOnSubmit(licen);
@@ -444,7 +444,7 @@ namespace ServiceInicio
 
                     // Si supera los 20K lo envio por mail
                     FileInfo infFich = new FileInfo(Apppath);
-                    if (Convert.ToInt32(infFich.Length.ToString()) > 20000)
+                    if (infFich.Length > 20000)
                     {
 
                         String[] cMailsSoporte = new String[2];
